@@ -1,5 +1,4 @@
 using Fennotor.Common.Utils.MSLog;
-using Fennotor.Connections.Uni;
 using Fennotor.Connections.USInterop;
 using Fennotor.Import;
 using Fennotor.Interop.UniV3.UserConnections;
@@ -274,7 +273,7 @@ namespace Fennotor.Sync.Tidsbanken
             try
             {
                 string class_type = "BTimPayrollLib.BTimPayroll";
-                Type type = Type.GetTypeFromProgID(class_type);
+                Type type = System.Type.GetTypeFromProgID(class_type);
 
                 dynamic payrollRecalcObject = Activator.CreateInstance(type);
 
@@ -334,7 +333,7 @@ namespace Fennotor.Sync.Tidsbanken
             try
             {
                 string class_type = "BTimPriceLib.BTimPrice";
-                Type type = Type.GetTypeFromProgID(class_type);
+                Type type = System.Type.GetTypeFromProgID(class_type);
 
                 dynamic fakturaRecalcObject = Activator.CreateInstance(type);
 

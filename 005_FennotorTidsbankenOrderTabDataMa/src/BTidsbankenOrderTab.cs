@@ -1,7 +1,6 @@
 using Fennotor.Interop.UniV3;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Interop.UniV3.UserConnections.ConnectionExtensions;
-using Fennotor.Interop.UniV3.UserConnections.EventArgs;
 using System;
 using System.Collections.Generic;
 using System.Data;
