@@ -119,8 +119,8 @@ namespace Fennotor.TidsbankenOrderTab.UI.Main {
         if (conf_CurrentOrderId > -1)
         {
           var sql = "SELECT ISNULL(ms_avsluttet,0) FROM c..Ordre WHERE Ordrenr=@1";
-          // A null closed flag reads as 0, so the order is treated as open.
-          if (Connection.GetSQLDefault(sql, (short)0, conf_CurrentOrderId) == 1)
+          // A null closed flag reads as 0, so the order is treated as open; 1 and -1 both mean closed.
+          if (Connection.GetSQLDefault(sql, (short)0, conf_CurrentOrderId) != 0)
           {
             RedLabel.Visibility = Visibility.Visible;
             CBorderActiv.IsEnabled = false;

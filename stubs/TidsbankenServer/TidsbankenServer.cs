@@ -9,6 +9,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace TidsbankenServer
@@ -55,21 +56,40 @@ namespace TidsbankenServer
                 {
                     return;
                 }
-                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                int status;
-                JToken reply;
+                try
+                {
+                    Answer(context);
+                }
+                catch (Exception e) when (e is HttpListenerException || e is IOException)
+                {
+                    // The client went away before the answer was written.
+                }
+            }
+        }
+
+        private void Answer(HttpListenerContext context)
+        {
+            string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+            int status;
+            JToken reply;
+            try
+            {
                 lock (data)
                     status = Handle(context.Request.HttpMethod, context.Request.Url.AbsolutePath, context.Request.QueryString, body, out reply);
-                Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath + " -> " + status);
-                context.Response.StatusCode = status;
-                if (reply != null)
-                {
-                    byte[] bytes = Encoding.UTF8.GetBytes(reply.ToString());
-                    context.Response.ContentType = "application/json";
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                }
-                context.Response.Close();
             }
+            catch (JsonReaderException)
+            {
+                (status, reply) = (400, null);
+            }
+            Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath + " -> " + status);
+            context.Response.StatusCode = status;
+            if (reply != null)
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(reply.ToString());
+                context.Response.ContentType = "application/json";
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            }
+            context.Response.Close();
         }
 
         private int Handle(string method, string path, NameValueCollection query, string body, out JToken reply)

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Fennotor.Interop.UniV3.UserConnections;
@@ -87,7 +88,7 @@ namespace Fennotor.Sync.Tidsbanken.OrderTab
         {
             if (this.OrdreNr != -1)
             {
-                int Status = this.Connection.GetSQLDefault<int>("SELECT ms_avsluttet FROM c..Ordre WHERE Ordrenr=@1", this.OrdreNr);
+                int Status = this.Connection.GetSQLDefault<int>("SELECT ms_avsluttet FROM c..Ordre WHERE Ordrenr=@1", 0, this.OrdreNr);
                 // Both 1 and -1 count as closed; unchecking here fires CheckBox_Unchecked, which
                 // can write ActiveInTids=0 for the closed order.
                 if (Status == 1 || Status == -1)
@@ -101,7 +102,7 @@ namespace Fennotor.Sync.Tidsbanken.OrderTab
                 this.CBordre.IsEnabled = true;
                 this.RedLabel.Visibility = Visibility.Hidden;
 
-                // The column is unnamed, so the lookup of "ActiveInTids" may fail; the catch then
+                // The column is unnamed, so the row's single value is read; with no row the catch
                 // leaves the box unchecked.
                 var dict = this.Connection.GetDict("SELECT ISNULL(ActiveInTids,0) from t..Tidsbanken_Order WHERE OrderRef=@1", new object[] { this.OrdreNr });
 
@@ -111,7 +112,7 @@ namespace Fennotor.Sync.Tidsbanken.OrderTab
 
                 try
                 {
-                    ActiveInTidsVal = dict["ActiveInTids"]?.ToString() ?? "";
+                    ActiveInTidsVal = dict.Values.Single()?.ToString() ?? "";
                     // Setting IsChecked raises Checked or Unchecked, so loading can run the update
                     // handlers.
                     this.CBordre.IsChecked = ActiveInTidsVal == "1";

@@ -173,7 +173,7 @@ namespace Fennotor.Sync.Tidsbanken.Settings
         {
             CheckBox checkBox = (CheckBox)sender;
             bool isChecked = checkBox.IsChecked.Value;
-            // Content is bound to Id in the XAML and parsed back as the employee number, so Id
+            // Content is bound to ID in the XAML and parsed back as the employee number, so ID
             // must render as a plain integer. Checked also fires when the binding sets IsChecked
             // on an already active row as it is shown.
             string id = checkBox.Content.ToString();
