@@ -85,7 +85,7 @@ namespace TidsbankenServer
             context.Response.StatusCode = status;
             if (reply != null)
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(reply.ToString());
+                byte[] bytes = Encoding.UTF8.GetBytes(reply.ToString(Formatting.None));
                 context.Response.ContentType = "application/json";
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             }
