@@ -85,7 +85,7 @@ namespace Fennotor.Interop.UniV3.UserConnections
 
         public static object Value(object value)
         {
-            return value is DateTime date ? date.ToString("yyyy-MM-dd HH:mm:ss.fff") : value ?? DBNull.Value;
+            return value is DateTime date ? date.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) : value ?? DBNull.Value;
         }
 
         private static string Date(string text, string dateFormat)
