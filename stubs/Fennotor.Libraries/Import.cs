@@ -76,6 +76,7 @@ namespace Fennotor.Import
             {
                 IDictionary<string, object> values = connection.GetDict("SELECT TransMainRef, Date, (SELECT COUNT(*) FROM c..tl_employee WHERE EmployeeNumber = EmployeeRef) Employees FROM t..Import_TransMain WHERE ID = @1", row.ID);
                 row.Status = 1;
+                object newTransMainRef = null;
                 if (values["TransMainRef"] is int transMainRef && transMainRef > 0)
                     progress.RowsSkipped++;
                 else if ((int)values["Employees"] == 0 || values["Date"] == DBNull.Value)
@@ -85,12 +86,11 @@ namespace Fennotor.Import
                 }
                 else
                 {
-                    transMainRef = connection.GetSQL<int>("INSERT INTO t..TransMain (Date, Amount, EmployeeRef, OrderRef, Dim1, Dim2, HourActivityRef, Remark) " +
+                    newTransMainRef = connection.GetSQL<int>("INSERT INTO t..TransMain (Date, Amount, EmployeeRef, OrderRef, Dim1, Dim2, HourActivityRef, Remark) " +
                         "SELECT Date, Amount, EmployeeRef, OrderRef, Dim1, Dim2, HourActivityRef, Remark FROM t..Import_TransMain WHERE ID = @1 RETURNING ID", row.ID);
-                    connection.ExecuteEx("UPDATE t..Import_TransMain SET TransMainRef = @1 WHERE ID = @2", transMainRef, row.ID);
                     progress.RowsImported++;
                 }
-                connection.ExecuteEx("UPDATE t..Import_TransMain SET Status = @1 WHERE ID = @2", row.Status, row.ID);
+                connection.ExecuteEx("UPDATE t..Import_TransMain SET Status = @1, TransMainRef = isnull(@2, TransMainRef) WHERE ID = @3", row.Status, newTransMainRef, row.ID);
                 progress.RowsProcessed++;
                 ImportProgress?.Invoke(this, progress);
             }

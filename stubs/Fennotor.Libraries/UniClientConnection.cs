@@ -116,10 +116,11 @@ namespace Fennotor.Interop.UniV3.UserConnections
 
         public int ExecuteEx(string sql, params object[] args)
         {
-            long before = (long)Command("SELECT total_changes()", args, null).ExecuteScalar();
+            long Changes() => (long)Command("SELECT total_changes()", new object[0], null).ExecuteScalar();
+            long before = Changes();
             string dateFormat = Regex.Match(sql, @"\bset\s+dateformat\s+(\w+)", RegexOptions.IgnoreCase).Groups[1].Value;
             TSql.RunBatch(TSql.Translate(sql), dateFormat, new Dictionary<string, object>(), (statement, variables) => Command(statement, args, variables));
-            return (int)((long)Command("SELECT total_changes()", args, null).ExecuteScalar() - before);
+            return (int)(Changes() - before);
         }
 
         public DataTable ExecuteDataTable(string sql, params object[] args)
@@ -133,7 +134,10 @@ namespace Fennotor.Interop.UniV3.UserConnections
                 {
                     var values = new object[reader.FieldCount];
                     for (int i = 0; i < values.Length; i++)
-                        values[i] = reader.GetValue(i) is long number && number >= int.MinValue && number <= int.MaxValue ? (int)number : reader.GetValue(i);
+                    {
+                        object value = reader.GetValue(i);
+                        values[i] = value is long number && number >= int.MinValue && number <= int.MaxValue ? (int)number : value;
+                    }
                     table.Rows.Add(values);
                 }
             }
