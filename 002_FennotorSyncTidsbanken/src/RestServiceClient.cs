@@ -57,9 +57,6 @@ namespace Fennotor.Sync.Tidsbanken
                 request = WebRequest.Create(Uri.EscapeUriString(url_)) as HttpWebRequest;
                 request.Method = "POST";
                 request.ContentType = CONTENT_TYPE;
-                // A fixed ContentLength forces the body to be exactly this many bytes; a shorter
-                // body makes the request fail on close.
-                request.ContentLength = 1000000;
                 
                
             }
@@ -68,8 +65,7 @@ namespace Fennotor.Sync.Tidsbanken
                 _ERROR += ex.ToString();
                 
             }
-            // Returns true even when request creation failed; callers must inspect ERROR instead.
-            return true;
+            return _ERROR == "";
         }
 
         public bool Post2Request(string REQUEST_CONTENT)
@@ -77,18 +73,17 @@ namespace Fennotor.Sync.Tidsbanken
             bool result = false;
             try
             {
+                // The buffer size is taken from the character count; an empty content gives a
+                // size of 0, which StreamWriter rejects.
+                using (var writer = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false), REQUEST_CONTENT.Length))
+                {
+
+                    writer.Write(REQUEST_CONTENT);
+
+                }
                 using (request.GetResponse())
                 {
-                    // The buffer size is taken from the character count; an empty content gives a
-                    // size of 0, which StreamWriter rejects.
-                    using (var writer = new StreamWriter(request.GetRequestStream(), Encoding.ASCII, REQUEST_CONTENT.Length))
-                    {
-
-                        writer.Write(REQUEST_CONTENT);
-
-                        result = true;
-
-                    }
+                    result = true;
                 }
 
 
@@ -266,7 +261,8 @@ namespace Fennotor.Sync.Tidsbanken
             string URI = string.Format("{0}{1}", _URI, "?" + QUERY_PARAMS);
 
             StepProcess = "2";
-            request = WebRequest.Create(Uri.EscapeUriString(URI)) as HttpWebRequest;
+            // Not escaped as a whole, so values escaped by the caller reach the server as they are.
+            request = WebRequest.Create(URI) as HttpWebRequest;
 
             StepProcess = "3";
             request.Method = "GET";
@@ -336,13 +332,12 @@ namespace Fennotor.Sync.Tidsbanken
             request = WebRequest.Create(Uri.EscapeUriString(url_)) as HttpWebRequest;
             request.Method = "POST";
             request.ContentType = CONTENT_TYPE;
-            // ContentLength counts characters; it matches the byte count only because the body is
-            // written as ASCII, where non-ASCII characters become '?'.
-            request.ContentLength = REQUEST_CONTENT.Length;
+            // ContentLength counts the bytes of the body, written as UTF-8 without a byte order mark.
+            request.ContentLength = Encoding.UTF8.GetByteCount(REQUEST_CONTENT);
 
             try
             {
-                StreamWriter writer = new StreamWriter(request.GetRequestStream(), Encoding.ASCII);
+                StreamWriter writer = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false));
                 writer.Write(REQUEST_CONTENT);
                 writer.Close();
                 HttpWebResponse response = request.GetResponse() as HttpWebResponse;
@@ -355,6 +350,7 @@ namespace Fennotor.Sync.Tidsbanken
                 {
                     result = true;
                 }
+                response.Close();
             }
             catch (Exception ex)
             {

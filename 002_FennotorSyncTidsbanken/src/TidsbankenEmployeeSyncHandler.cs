@@ -156,7 +156,7 @@ namespace Fennotor.Sync.Tidsbanken
 
                     // The leading 0 keeps the IN list valid when joined with the comma-prefixed
                     // numbers.
-                    if (sm.SyncConnectionInfo.ActiveEmployeeOnTidsbankenList.Count > 0 && sm.SyncConnectionInfo.ActiveEmployeeOnTidsbankenList  != null)
+                    if (sm.SyncConnectionInfo.ActiveEmployeeOnTidsbankenList  != null && sm.SyncConnectionInfo.ActiveEmployeeOnTidsbankenList.Count > 0)
                     {
                         cmdText += "  LEFT join (select EmployeeNumber,1 as Active from c..tl_employee where employeenumber in (0 ";
                         foreach (Int32 esk2 in sm.SyncConnectionInfo.ActiveEmployeeOnTidsbankenList)
@@ -201,7 +201,7 @@ namespace Fennotor.Sync.Tidsbanken
                         readAgentLog = 1;
                     }
                     // lastReadDT ends as the newest LastEdit of processed records and becomes the
-                    // next run's LastChange.
+                    // next run's LastChange when every record went through.
                     if (dtLastEdit >= lastReadDT)
                     {
                         lastReadDT = dtLastEdit;
@@ -298,6 +298,7 @@ namespace Fennotor.Sync.Tidsbanken
                         sm.MSLog.Write(MSLogType.Failure, 0, 3, "Tidsbanken: Feil ved synkronisering av ansattregister.", new MSLogEntry { Description = rc.ERROR }, false);
                         OnMessage("Feil ved synkronisering av ansattregister.");
                         // Hvis feil skal inn i outputvindu
+                        syncStatus = SyncHandlerStatus.Failed;
                         record.Status = SyncHandlerStatus.Failed;
                         record.StatusDescription = rc.ERROR;
                     }
@@ -310,8 +311,8 @@ namespace Fennotor.Sync.Tidsbanken
                     syncStatus = SyncHandlerStatus.Failed;
                     ErrorMessage = ex.ToString();
                     record.Status = SyncHandlerStatus.Failed;
-                    // An exception stops the whole run and its record is not added; already-read
-                    // employees still advance LastChange.
+                    // An exception stops the whole run and its record is not added; LastChange
+                    // then stays where this run began, so the next run takes the same employees again.
                     break;
                 }
 
@@ -323,7 +324,8 @@ namespace Fennotor.Sync.Tidsbanken
             {
                 OnMessage("Prosessering av ansattregister er fullført.");
             }
-            lastKnowExportDT = lastReadDT;
+            if (syncStatus == SyncHandlerStatus.Ok)
+                lastKnowExportDT = lastReadDT;
 
 
             return new SyncRegisterResult() { Status = syncStatus, StatusDescription = ErrorMessage, RecordResults = results, LastChange = lastKnowExportDT };

@@ -99,8 +99,9 @@ namespace Fennotor.Sync.Tidsbanken
 
             if (additionalSQLparams != "")
             {
-                additionalSQLparams = " WHERE (" + additionalSQLparams + ")  and isnull(o.Dim1,0) > 0 ";
+                additionalSQLparams = " (" + additionalSQLparams + ")  and ";
             }
+            additionalSQLparams = " WHERE " + additionalSQLparams + " isnull(o.Dim1,0) > 0 ";
 
             try
             {
@@ -286,6 +287,7 @@ namespace Fennotor.Sync.Tidsbanken
                                         false);
 
                                 OnMessage("Feil ved synkronisering av ordre. " + MSG);
+                                syncHandlerStatus = SyncHandlerStatus.Failed;
                                 record.Status = SyncHandlerStatus.Failed;
                                 record.StatusDescription = "Prosesserer ordre failed " + MSG;
                             }
@@ -319,7 +321,8 @@ namespace Fennotor.Sync.Tidsbanken
                 }
 
                 OnMessage("Ordreopplastning ferdig.");
-                lastChangeDate = lastChangeDatetemp;
+                if (syncHandlerStatus == SyncHandlerStatus.OK)
+                    lastChangeDate = lastChangeDatetemp;
 
             }
 

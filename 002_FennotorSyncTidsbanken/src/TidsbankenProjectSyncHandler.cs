@@ -271,6 +271,7 @@ namespace Fennotor.Sync.Tidsbanken
                         if (!Json)
                         {
                             OnMessage("Feil ved synkronisering av prosjekt");
+                            syncHandlerStatus = SyncHandlerStatus.Failed;
                             record.Status = SyncHandlerStatus.Failed;
                             record.StatusDescription = restClient.ERROR;
                             tidsbankenSyncManager.MSLog.Write(MSLogType.Error, 0, 3, "Tidsbanken: Feil ved synkronisering av prosjekt",
@@ -304,7 +305,8 @@ namespace Fennotor.Sync.Tidsbanken
                 }
 
                 if (TotalCount > 0) { OnMessage("Synkronisering av prosjekt er fullført."); }
-                lastChangeDate = lastChangeDatetemp;
+                if (syncHandlerStatus == SyncHandlerStatus.OK)
+                    lastChangeDate = lastChangeDatetemp;
 
                 return new SyncRegisterResult()
                 {

@@ -27,8 +27,7 @@ namespace Fennotor.TidsbankenOrderTab.UI.Main
     {
       set {
         conf_CurrentOrderId = value;
-        // Forwarded only once Setup has created the window; an id set before Setup is kept here
-        // but never reaches the window.
+        // Forwarded once Setup has created the window; an id set before Setup is handed on by Setup.
         if (Window != null) Window.CurrentOrderId = conf_CurrentOrderId;
       }
     }
@@ -37,6 +36,7 @@ namespace Fennotor.TidsbankenOrderTab.UI.Main
     {
       Window = new MainGuiWindow();
       Window.Connection = this.Connection;
+      Window.CurrentOrderId = conf_CurrentOrderId;
     }
 
     public bool ShowDialog()

@@ -24,6 +24,11 @@ namespace Fennotor.TidsbankenOrderTab.UI.Main {
 
     private int conf_CurrentOrderId = -1;
 
+    /// <summary>
+    /// True while LoadCB sets the active box, so its handlers write nothing for what was only loaded.
+    /// </summary>
+    private bool loading;
+
     public MainGuiWindow()
     {
       InitializeComponent();
@@ -66,7 +71,7 @@ namespace Fennotor.TidsbankenOrderTab.UI.Main {
       try
       {
         // Only existing Tidsbanken_Order rows are updated; an order with no row is left untouched.
-        if (conf_CurrentOrderId != -1)
+        if (conf_CurrentOrderId != -1 && !loading)
         {
           var sql = "SELECT * from t..Tidsbanken_Order WHERE OrderRef=@1";
 
@@ -88,7 +93,7 @@ namespace Fennotor.TidsbankenOrderTab.UI.Main {
     {
       try
       {
-        if (conf_CurrentOrderId != -1)
+        if (conf_CurrentOrderId != -1 && !loading)
         {
           var sql = "SELECT * from t..Tidsbanken_Order WHERE OrderRef=@1";
           
@@ -115,6 +120,7 @@ namespace Fennotor.TidsbankenOrderTab.UI.Main {
     {
       try
       {
+        loading = true;
         // Zero counts as an order here, while Setup loads sync data only for ids above zero.
         if (conf_CurrentOrderId > -1)
         {
@@ -124,8 +130,7 @@ namespace Fennotor.TidsbankenOrderTab.UI.Main {
           {
             RedLabel.Visibility = Visibility.Visible;
             CBorderActiv.IsEnabled = false;
-            // Setting IsChecked raises Unchecked, which writes ActiveInTids=0 for a closed order
-            // that has a row.
+            // Setting IsChecked raises Unchecked, which writes nothing while loading.
             CBorderActiv.IsChecked = false;
           }
           else
@@ -143,7 +148,7 @@ namespace Fennotor.TidsbankenOrderTab.UI.Main {
             }
             catch {
               // When the lookup fails, for example with no row for the order, the box shows
-              // active; setting IsChecked raises Checked, which updates only rows that exist.
+              // active; setting IsChecked raises Checked, which writes nothing while loading.
               CBorderActiv.IsChecked = true;
             }
           }
@@ -157,6 +162,10 @@ namespace Fennotor.TidsbankenOrderTab.UI.Main {
       catch (Exception ex)
       {
         MessageBox.Show("Tidsbanken. LoadCB \n" + " ordre " + conf_CurrentOrderId.ToString() + "\n" + ex.Message);
+      }
+      finally
+      {
+        loading = false;
       }
     }
 

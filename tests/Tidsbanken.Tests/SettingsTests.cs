@@ -48,6 +48,12 @@ namespace Tidsbanken.Tests
 
             Assert.False(client.GET3("passord=feil"));
             Assert.Equal("", client.RETURN_DATA);
+
+            // A password with the characters a query or form gives meaning to goes escaped, as the button sends it.
+            client.URI = site.ApiURL + "/Konto/Post/kari";
+            Assert.True(client.POST4(@"application/x-www-form-urlencoded", "=" + Uri.EscapeDataString("k&ri+50%=ja"), ""));
+            client.URI = site.ApiURL + "/Konto/Get/kari";
+            Assert.True(client.GET3("passord=" + Uri.EscapeDataString("k&ri+50%=ja")));
         }
     }
 }

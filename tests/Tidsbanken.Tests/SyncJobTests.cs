@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Fennotor.Sync;
+using Fennotor.Sync.Tidsbanken;
 using Xunit;
 
 namespace Tidsbanken.Tests
@@ -136,6 +137,8 @@ namespace Tidsbanken.Tests
         [Fact]
         public void OrderSync_SendsOrdersAsProjectLinesAndRecordsTheOutcome()
         {
+            site.Connection.Execute("INSERT INTO c..ORDRE (Ordrenr, Kommentarer, LastEdit) VALUES (5003, 'Uten prosjekt', '2024-05-01 13:00:00.000')");
+
             SyncRegisterResult result = site.Sync(7, 2);
 
             Assert.Equal(SyncHandlerStatus.Ok, result.Status);
@@ -172,6 +175,33 @@ namespace Tidsbanken.Tests
 
             Assert.Equal((SyncHandlerStatus.Failed, "Disabled"), (result.Status, result.StatusDescription));
             Assert.Null(site.Record("Prosjektlinjer", ("AvsnittsNr", "5001")));
+        }
+
+        [Fact]
+        public void Sync_WhatTidsbankenRefusedIsSentAgainByTheNextRun()
+        {
+            site.Settings.APIKey = "feil";
+            foreach (int type in new[] { 5, 1, 2 })
+                Assert.Equal(SyncHandlerStatus.Failed, site.Sync(7, type).Status);
+
+            site.Settings.APIKey = TestSite.ApiKey;
+
+            Assert.Equal(new object[] { 1, 2, 3 }, Keys(site.Sync(7, 5)));
+            Assert.Equal(new object[] { 100, 200 }, Keys(site.Sync(7, 1)));
+            Assert.Equal(new object[] { 5001, 5002 }, Keys(site.Sync(7, 2)));
+        }
+
+        [Fact]
+        public void RestServiceClient_PostAndPreparedPostSendTheWholeBodyInUtf8()
+        {
+            var client = new RestServiceClient { URI = site.ApiURL + "/Prosjekter/LagreEllerOppdater" };
+            Assert.True(client.POST("application/json", "{ \"OppgaveNr\": \"100\", \"Oppgavenavn\": \"Kjøkken\" }", "key=" + TestSite.ApiKey));
+            Assert.True(client.PrepareRequestObject("application/json", "key=" + TestSite.ApiKey));
+            Assert.True(client.Post2Request("{ \"OppgaveNr\": \"200\", \"Oppgavenavn\": \"Bad på loftet\" }"));
+            Assert.Equal(("Kjøkken", "Bad på loftet"), ((string)site.Record("Prosjekter", ("OppgaveNr", "100"))["Oppgavenavn"], (string)site.Record("Prosjekter", ("OppgaveNr", "200"))["Oppgavenavn"]));
+
+            client.URI = "ingen adresse";
+            Assert.False(client.PrepareRequestObject("application/json", ""));
         }
 
         [Fact]

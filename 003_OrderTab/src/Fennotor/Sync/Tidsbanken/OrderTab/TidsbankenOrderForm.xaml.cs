@@ -15,6 +15,10 @@ namespace Fennotor.Sync.Tidsbanken.OrderTab
         /// -1 means no order is selected; every handler skips database work while it holds.
         /// </summary>
         private int OrdreNr = -1;
+        /// <summary>
+        /// True while LoadCB sets the box, so the handlers write nothing for what was only loaded.
+        /// </summary>
+        private bool Loading;
 
         public TidsbankenOrderForm(IUniClientConnection conn)
         {
@@ -28,7 +32,7 @@ namespace Fennotor.Sync.Tidsbanken.OrderTab
         /// </summary>
         private void CheckBox_Checked(object sender, RoutedEventArgs e)
         {
-            if (this.OrdreNr != -1)
+            if (this.OrdreNr != -1 && !this.Loading)
             {
                 var sql = "SELECT * from t..Tidsbanken_Order WHERE OrderRef=@1";
                 var dt = this.Connection.ExecuteDataTable(sql, new object[] { this.OrdreNr });
@@ -45,7 +49,7 @@ namespace Fennotor.Sync.Tidsbanken.OrderTab
         /// </summary>
         private void CheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
-            if (this.OrdreNr != -1)
+            if (this.OrdreNr != -1 && !this.Loading)
             {
                 var sql = "SELECT * from t..Tidsbanken_Order WHERE OrderRef=@1";
                 var dt = this.Connection.ExecuteDataTable(sql, new object[] { this.OrdreNr });
@@ -86,46 +90,53 @@ namespace Fennotor.Sync.Tidsbanken.OrderTab
 
         private void LoadCB()
         {
-            if (this.OrdreNr != -1)
+            this.Loading = true;
+            try
             {
-                int Status = this.Connection.GetSQLDefault<int>("SELECT ms_avsluttet FROM c..Ordre WHERE Ordrenr=@1", 0, this.OrdreNr);
-                // Both 1 and -1 count as closed; unchecking here fires CheckBox_Unchecked, which
-                // can write ActiveInTids=0 for the closed order.
-                if (Status == 1 || Status == -1)
+                if (this.OrdreNr != -1)
                 {
-                    this.RedLabel.Visibility = Visibility.Visible;
+                    int Status = this.Connection.GetSQLDefault<int>("SELECT ms_avsluttet FROM c..Ordre WHERE Ordrenr=@1", 0, this.OrdreNr);
+                    // Both 1 and -1 count as closed.
+                    if (Status == 1 || Status == -1)
+                    {
+                        this.RedLabel.Visibility = Visibility.Visible;
+                        this.CBordre.IsEnabled = false;
+                        this.CBordre.IsChecked = false;
+                        return;
+                    }
+
+                    this.CBordre.IsEnabled = true;
+                    this.RedLabel.Visibility = Visibility.Hidden;
+
+                    // The column is unnamed, so the row's single value is read; with no row the catch
+                    // leaves the box unchecked.
+                    var dict = this.Connection.GetDict("SELECT ISNULL(ActiveInTids,0) from t..Tidsbanken_Order WHERE OrderRef=@1", new object[] { this.OrdreNr });
+
+
+                    this.CBordre.IsEnabled = true;
+                    var ActiveInTidsVal = "";
+
+                    try
+                    {
+                        ActiveInTidsVal = dict.Values.Single()?.ToString() ?? "";
+                        // Setting IsChecked raises Checked or Unchecked, which skip their update while
+                        // Loading is set.
+                        this.CBordre.IsChecked = ActiveInTidsVal == "1";
+                    }
+                    catch
+                    {
+                        this.CBordre.IsChecked = false;
+                    }
+                }
+                else
+                {
                     this.CBordre.IsEnabled = false;
-                    this.CBordre.IsChecked = false;
-                    return;
-                }
-
-                this.CBordre.IsEnabled = true;
-                this.RedLabel.Visibility = Visibility.Hidden;
-
-                // The column is unnamed, so the row's single value is read; with no row the catch
-                // leaves the box unchecked.
-                var dict = this.Connection.GetDict("SELECT ISNULL(ActiveInTids,0) from t..Tidsbanken_Order WHERE OrderRef=@1", new object[] { this.OrdreNr });
-
-
-                this.CBordre.IsEnabled = true;
-                var ActiveInTidsVal = "";
-
-                try
-                {
-                    ActiveInTidsVal = dict.Values.Single()?.ToString() ?? "";
-                    // Setting IsChecked raises Checked or Unchecked, so loading can run the update
-                    // handlers.
-                    this.CBordre.IsChecked = ActiveInTidsVal == "1";
-                }
-                catch
-                {
                     this.CBordre.IsChecked = false;
                 }
             }
-            else
+            finally
             {
-                this.CBordre.IsEnabled = false;
-                this.CBordre.IsChecked = false;
+                this.Loading = false;
             }
         }
 

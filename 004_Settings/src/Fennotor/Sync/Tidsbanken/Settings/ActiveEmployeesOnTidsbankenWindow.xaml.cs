@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
@@ -151,7 +152,7 @@ namespace Fennotor.Sync.Tidsbanken.Settings
 
                     }
                 }
-                catch (EvaluateException ex)
+                catch (Exception ex)
                 {
                     MessageBox.Show(ex.Message.ToString());
                 }

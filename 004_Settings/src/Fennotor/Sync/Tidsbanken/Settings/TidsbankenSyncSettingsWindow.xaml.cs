@@ -82,12 +82,12 @@ namespace Fennotor.Sync.Tidsbanken.Settings
                 string URLGet = ViewModel.ApiURL + "/Konto/Get/" + ViewModel.UserName;
                 string URLPost = ViewModel.ApiURL + "/Konto/Post/" + ViewModel.UserName;
 
-                string Parms = "passord=" + ViewModel.UserPassword;
+                string Parms = "passord=" + Uri.EscapeDataString(ViewModel.UserPassword);
 
                 // Sjekk at brukeren finnes
                 client.URI = URLPost;
                 // Only the GET result below decides success or failure.
-                client.POST4(@"application/x-www-form-urlencoded", "=" + ViewModel.UserPassword, "");
+                client.POST4(@"application/x-www-form-urlencoded", "=" + Uri.EscapeDataString(ViewModel.UserPassword), "");
 
                 // Hent apiKey
                 client.URI = URLGet;
