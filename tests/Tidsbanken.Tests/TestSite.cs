@@ -39,7 +39,7 @@ namespace Tidsbanken.Tests
             {
                 db.Open();
                 SqliteCommand command = db.CreateCommand();
-                command.CommandText = string.Concat(new[] { "stubs/uni-schema.sql", "002_FennotorSyncTidsbanken/sql/Tidsbanken_Order.sql", "examples/SyncHost/sample-data.sql" }
+                command.CommandText = string.Concat(new[] { "stubs/uni-schema.sql", "src/Fennotor.Sync.Tidsbanken/sql/Tidsbanken_Order.sql", "examples/SyncHost/sample-data.sql" }
                     .Select(file => File.ReadAllText(Path.Combine(Root, file))));
                 command.ExecuteNonQuery();
             }
