@@ -10,7 +10,7 @@ namespace Fennotor.Sync.Tidsbanken
     public class SetupSyncHandler : SyncHandler, ISetupSyncHandler
     {
         // Type definert i SetupSync.MSSync
-        public override int Type { get { return 7; } }
+        public override int Type { get { return (int)RegistryTypes.SyncSetup; } }
 
         public SetupSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
@@ -48,10 +48,8 @@ namespace Fennotor.Sync.Tidsbanken
         private void SaveAndShowIntegrationVersion(TidsbankenSyncManager sm)
         {
             // Integration version
-            string syncver = "";
-            // This literal is what gets logged per workstation; it has to be raised by hand with
-            // each release.
-            syncver = "2.1.0";
+            // This version is what gets logged per workstation.
+            string syncver = ProjectVersion.FullVersion;
             string syncstr = "Sync ver. " + syncver;
 
             // Display current synkroniseringsversjon

@@ -11,7 +11,7 @@ namespace Fennotor.Sync.Tidsbanken
     class TidsbankenEmployeeSyncHandler : SyncHandler, IEmployeeSyncHandler
     {
         // Type definert i SetupSync.MSSync
-        public override int Type { get { return 5; } }
+        public override int Type { get { return (int)RegistryTypes.SyncEmployees; } }
 
         public TidsbankenEmployeeSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
@@ -236,14 +236,14 @@ namespace Fennotor.Sync.Tidsbanken
                     Int32 max_char_f = 40;
                     // Truncates to 40, 50 and 40 characters so the values fit the service's
                     // limits.
-                    if (Fornavn.Length < 40) max_char_f = Fornavn.Length;
+                    if (Fornavn.Length < max_char_f) max_char_f = Fornavn.Length;
                     Fornavn = Fornavn.ToString().Substring(0, max_char_f);
                     Int32 max_char_e = 50;
-                    if (Etternavn.Length < 50) max_char_e = Etternavn.Length;
+                    if (Etternavn.Length < max_char_e) max_char_e = Etternavn.Length;
                     Etternavn = Etternavn.ToString().Substring(0, max_char_e);
 
                     Int32 max_char_adr = 40;
-                    if (adresse.Length < 40) max_char_adr = adresse.Length;
+                    if (adresse.Length < max_char_adr) max_char_adr = adresse.Length;
                     adresse = adresse.ToString().Substring(0, max_char_adr);
 
 

@@ -8,7 +8,7 @@ namespace Fennotor.Sync.Tidsbanken
 {
   class TidsbankenHourSyncHandler : SyncHandler, IProjectSyncHandler
   {
-    public override int Type { get { return 4; } }
+    public override int Type { get { return (int)RegistryTypes.SyncHour; } }
 
     public TidsbankenHourSyncHandler(ISyncManager syncManager) : base(syncManager)
     {

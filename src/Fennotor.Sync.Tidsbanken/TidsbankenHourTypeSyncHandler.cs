@@ -11,7 +11,7 @@ namespace Fennotor.Sync.Tidsbanken
 
     public override int Type
     {
-      get { return 3; }
+      get { return (int)RegistryTypes.SyncHourTypes; }
     }
 
     public TidsbankenHourTypeSyncHandler(ISyncManager syncManager) : base(syncManager)

@@ -32,7 +32,7 @@ namespace Fennotor.Sync.Tidsbanken
 
         public override int Type
         {
-            get { return 6; }
+            get { return (int)RegistryTypes.SyncImport; }
         }
 
         public TidsbankenImportSyncHandler(ISyncManager syncManager)

@@ -223,7 +223,7 @@ namespace Fennotor.Sync.Tidsbanken
 
                                 //Cut message if too long - specific requirement for the WebService
                                 int Kommentarer_len = 78;
-                                if (tempKommentarer.Length < 78)
+                                if (tempKommentarer.Length < Kommentarer_len)
                                 {
                                     Kommentarer_len = tempKommentarer.Length;
                                 }
@@ -231,7 +231,7 @@ namespace Fennotor.Sync.Tidsbanken
                                 tempKommentarer = tempKommentarer.ToString().Substring(0, Kommentarer_len);
 
                                 int Fritekst_len = 536870910;
-                                if (tempFritekst.Length < 536870910)
+                                if (tempFritekst.Length < Fritekst_len)
                                 {
                                     Fritekst_len = tempFritekst.Length;
                                 }

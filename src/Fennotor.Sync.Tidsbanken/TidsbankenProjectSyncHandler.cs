@@ -228,7 +228,7 @@ namespace Fennotor.Sync.Tidsbanken
 
                         //Cut message if too long - specific requirement for the WebService
                         int Name_len = 80;
-                        if (tempName.Length < 80)
+                        if (tempName.Length < Name_len)
                         {
                             Name_len = tempName.Length;
                         }
@@ -236,7 +236,7 @@ namespace Fennotor.Sync.Tidsbanken
                         tempName = tempName.ToString().Substring(0, Name_len);
 
                         int Description_len = 536870910;
-                        if (tempDescription.Length < 536870910)
+                        if (tempDescription.Length < Description_len)
                         {
                             Description_len = tempDescription.Length;
                         }
