@@ -35,11 +35,11 @@ namespace Fennotor.Sync.Tidsbanken.OrderTab
             if (this.OrdreNr != -1 && !this.Loading)
             {
                 var sql = "SELECT * from t..Tidsbanken_Order WHERE OrderRef=@1";
-                var dt = this.Connection.ExecuteDataTable(sql, new object[] { this.OrdreNr });
+                var dt = this.Connection.ExecuteDataTable(sql, this.OrdreNr);
                 if (dt.Rows.Count > 0)
                 {
                     sql = "UPDATE t..Tidsbanken_Order SET ActiveInTids=1 WHERE OrderRef=@1";
-                    this.Connection.ExecuteDataTable(sql, new object[] { this.OrdreNr });
+                    this.Connection.ExecuteDataTable(sql, this.OrdreNr);
                 }
             }
         }
@@ -52,11 +52,11 @@ namespace Fennotor.Sync.Tidsbanken.OrderTab
             if (this.OrdreNr != -1 && !this.Loading)
             {
                 var sql = "SELECT * from t..Tidsbanken_Order WHERE OrderRef=@1";
-                var dt = this.Connection.ExecuteDataTable(sql, new object[] { this.OrdreNr });
+                var dt = this.Connection.ExecuteDataTable(sql, this.OrdreNr);
                 if (dt.Rows.Count > 0)
                 {
                     sql = "UPDATE t..Tidsbanken_Order SET ActiveInTids=0 WHERE OrderRef=@1";
-                    this.Connection.ExecuteDataTable(sql, new object[] { this.OrdreNr });
+                    this.Connection.ExecuteDataTable(sql, this.OrdreNr);
                 }
                 else
                 {
@@ -110,7 +110,7 @@ namespace Fennotor.Sync.Tidsbanken.OrderTab
 
                     // The column is unnamed, so the row's single value is read; with no row the catch
                     // leaves the box unchecked.
-                    var dict = this.Connection.GetDict("SELECT ISNULL(ActiveInTids,0) from t..Tidsbanken_Order WHERE OrderRef=@1", new object[] { this.OrdreNr });
+                    var dict = this.Connection.GetDict("SELECT ISNULL(ActiveInTids,0) from t..Tidsbanken_Order WHERE OrderRef=@1", this.OrdreNr);
 
 
                     this.CBordre.IsEnabled = true;

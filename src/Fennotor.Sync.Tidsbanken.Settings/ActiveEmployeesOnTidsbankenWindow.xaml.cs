@@ -154,7 +154,7 @@ namespace Fennotor.Sync.Tidsbanken.Settings
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(ex.Message.ToString());
+                    MessageBox.Show(ex.Message);
                 }
             }
             else

@@ -59,9 +59,8 @@ namespace Fennotor.Sync.Tidsbanken.Settings
             // view model.
             ApiKey.Password = ViewModel.ApiKey;
             UserPassword.Password = ViewModel.UserPassword;
-            ViewModel.LonnsartAsTimeart = ViewModel.LonnsartAsTimeart;
             // Null becomes an empty string, so from here on the field always holds a string.
-            ViewModel.ImportAktiviteterToField = (ViewModel.ImportAktiviteterToField == null ? "" : ViewModel.ImportAktiviteterToField);
+            ViewModel.ImportAktiviteterToField = ViewModel.ImportAktiviteterToField ?? "";
         }
 
         private void btGetApiKey_Click(object sender, RoutedEventArgs e)
@@ -156,7 +155,7 @@ namespace Fennotor.Sync.Tidsbanken.Settings
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Fatal error: " + ex.Message.ToString(), "", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Fatal error: " + ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
         }

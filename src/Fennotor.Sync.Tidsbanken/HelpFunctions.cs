@@ -18,14 +18,14 @@ namespace Fennotor.Sync.Tidsbanken
             // The "m" format prints MonthDayPattern, so overriding that pattern yields e.g.
             // "2024-03-05 14:07:09.123" with a colon time separator from this invariant-based
             // info, matching SQL style 121.
-            DateTimeFormatInfo enUS = new System.Globalization.DateTimeFormatInfo();
-            enUS.MonthDayPattern = "yyyy-MM-dd HH:mm:ss.fff";
+            DateTimeFormatInfo sqlFormat = new System.Globalization.DateTimeFormatInfo();
+            sqlFormat.MonthDayPattern = "yyyy-MM-dd HH:mm:ss.fff";
 
 
 
             // The result feeds a convert(...,121) in the employee query, so the pattern and the
             // "m" specifier must change together.
-            return dt.ToString("m", enUS);
+            return dt.ToString("m", sqlFormat);
         }
 
 

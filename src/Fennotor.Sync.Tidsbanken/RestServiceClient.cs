@@ -167,7 +167,7 @@ namespace Fennotor.Sync.Tidsbanken
             {
                 // StepProcess records the last step reached, e.g. "...P:7" means the failure came
                 // from GetResponse.
-                _ERROR = _ERROR + ex1.Message.ToString() + "P:" + StepProcess;
+                _ERROR = _ERROR + ex1.Message + "P:" + StepProcess;
                
             }
             finally
@@ -238,7 +238,7 @@ namespace Fennotor.Sync.Tidsbanken
             }
             catch (Exception ex1)
             {
-                _ERROR = _ERROR + ex1.Message.ToString() + "P:" + StepProcess;
+                _ERROR = _ERROR + ex1.Message + "P:" + StepProcess;
 
             }
             finally
@@ -302,7 +302,7 @@ namespace Fennotor.Sync.Tidsbanken
                     catch(Exception ex1)
                     {
                         result = false;
-                        _ERROR += ex1.Message.ToString();
+                        _ERROR += ex1.Message;
                         throw new WebException("response is null");
                     }
                 }
@@ -313,7 +313,7 @@ namespace Fennotor.Sync.Tidsbanken
             }
             catch (Exception ex)
             {
-                _ERROR = _ERROR + ex.Message.ToString() + "P:" + StepProcess;
+                _ERROR = _ERROR + ex.Message + "P:" + StepProcess;
             }
             finally
             {

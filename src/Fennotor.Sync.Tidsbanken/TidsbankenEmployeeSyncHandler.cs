@@ -98,12 +98,10 @@ namespace Fennotor.Sync.Tidsbanken
           
             int proc = 0;                    
             int TotalCount = EmployeeList.Count;           
-            int antallLagt = EmployeeList.Count;            
 
             int readAgentLog = 0;
-            DateTime lastReadDT = new DateTime();
-            lastReadDT = lastKnowExportDT;
-            if (antallLagt > 0)
+            DateTime lastReadDT = lastKnowExportDT;
+            if (TotalCount > 0)
             {
                 OnMessage("Synkronisering av ansattregister starter...");
             }
@@ -177,7 +175,7 @@ namespace Fennotor.Sync.Tidsbanken
                     String telefon = rd["EmployeePhone"].ToString().Trim();
                     String mobil = rd["EmployeeMobile"].ToString().Trim();
                     String epost = rd["EmployeeEmail"].ToString().Trim();
-                    String adresse = (rd["EmployeeAddress"].ToString().Trim() + " " + rd["EmployeeAddress2"].ToString().Trim()).ToString().Trim();
+                    String adresse = (rd["EmployeeAddress"].ToString().Trim() + " " + rd["EmployeeAddress2"].ToString().Trim()).Trim();
                     String postnr = rd["EmployeePostalCode"].ToString().Trim();
                     String poststed = rd["EmployeeCity"].ToString().Trim();
 
@@ -212,7 +210,7 @@ namespace Fennotor.Sync.Tidsbanken
 
                     // Any GET failure, not only "not found", is treated as a missing employee and
                     // leads to a create call.
-                    bool employeExistInTidsbanken = Convert.ToBoolean(rc2.GET3(cmdDataJson) ? 1 : 0);
+                    bool employeExistInTidsbanken = rc2.GET3(cmdDataJson);
 
                     // ======================================================================================= 
                     string navn = rd["Name"].ToString().Trim();
@@ -237,20 +235,19 @@ namespace Fennotor.Sync.Tidsbanken
                     // Truncates to 40, 50 and 40 characters so the values fit the service's
                     // limits.
                     if (Fornavn.Length < max_char_f) max_char_f = Fornavn.Length;
-                    Fornavn = Fornavn.ToString().Substring(0, max_char_f);
+                    Fornavn = Fornavn.Substring(0, max_char_f);
                     Int32 max_char_e = 50;
                     if (Etternavn.Length < max_char_e) max_char_e = Etternavn.Length;
-                    Etternavn = Etternavn.ToString().Substring(0, max_char_e);
+                    Etternavn = Etternavn.Substring(0, max_char_e);
 
                     Int32 max_char_adr = 40;
                     if (adresse.Length < max_char_adr) max_char_adr = adresse.Length;
-                    adresse = adresse.ToString().Substring(0, max_char_adr);
+                    adresse = adresse.Substring(0, max_char_adr);
 
 
                     //===========================================================
 
-                    JObject o2 = null;
-                    o2 = new JObject(
+                    JObject o2 = new JObject(
                             new JProperty("Ansattnummer", int.Parse(rd["EmployeeNumber"].ToString().Trim())),
                             new JProperty("Fornavn", Fornavn),
                             new JProperty("Etternavn", Etternavn)
@@ -320,7 +317,7 @@ namespace Fennotor.Sync.Tidsbanken
 
                 results.Add(record);
             }
-            if (antallLagt > 0)
+            if (TotalCount > 0)
             {
                 OnMessage("Prosessering av ansattregister er fullført.");
             }
@@ -334,7 +331,7 @@ namespace Fennotor.Sync.Tidsbanken
 
         bool String2Bool(String inStr)
         {
-            if (inStr.ToString().Trim().ToLower() == "true")
+            if (inStr.Trim().ToLower() == "true")
                 return true;
             else
                 return false;

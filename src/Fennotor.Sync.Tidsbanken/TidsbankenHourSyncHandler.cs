@@ -84,7 +84,6 @@ namespace Fennotor.Sync.Tidsbanken
             bool bLoopNext;
 
             int lCount = 0;
-            int lCountImport = timeInObject.Count;
             int tot = timeInObject.Count;
 
             if (tot > 0) OnMessage(@"Import av timer startet.");
@@ -120,12 +119,10 @@ namespace Fennotor.Sync.Tidsbanken
 
                   if (Art > -1)
                   {
-                    string sGridColRef = "";
+                    string sGridColRef = Art.ToString();
                     string sAmount = "";
                     string sRate = "";
                     string sCost = "";
-
-                    sGridColRef = Art.ToString();
 
                     if (o["Ma_Timer"] != null && o["Ma_Timer"].ToString() != "") sAmount = o["Ma_Timer"].ToString().Replace(",", ".");
                     if (o["Kostpris"] != null && o["Kostpris"].ToString() != "")
@@ -134,9 +131,7 @@ namespace Fennotor.Sync.Tidsbanken
                       sCost = o["Kostpris"].ToString().Replace(",", ".");
                     }
 
-                    amdStoringsKode = "";
-
-                    amdStoringsKode = amdStoringsKode + " exec @itpID = t..spM_Import_TransPayroll_Update @GridColRef=" + sGridColRef;
+                    amdStoringsKode = " exec @itpID = t..spM_Import_TransPayroll_Update @GridColRef=" + sGridColRef;
 
                     if (sAmount.Trim() != "") amdStoringsKode = amdStoringsKode + " ,@Amount=" + SqlText(sAmount);
                     if (sRate.Trim() != "") amdStoringsKode = amdStoringsKode + " ,@Rate=" + SqlText(sRate);

@@ -237,7 +237,7 @@ namespace Fennotor.Sync.Tidsbanken
             catch (Exception ex)
             {
                 status = SyncHandlerStatus.Error;
-                statusDescription = ex.Message.ToString();
+                statusDescription = ex.Message;
 
                 OnMessage(ex.ToString());
                 msm.MSLog.Write(MSLogType.Error,

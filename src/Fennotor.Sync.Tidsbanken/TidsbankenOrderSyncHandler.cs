@@ -132,8 +132,7 @@ namespace Fennotor.Sync.Tidsbanken
             if (unikeIDList.Count > 0)
             {
                 int updateLastChanged = 0;
-                DateTime lastChangeDatetemp = new DateTime();
-                lastChangeDatetemp = lastChangeDate;
+                DateTime lastChangeDatetemp = lastChangeDate;
                 OnMessage("Ordreopplastning startet.");
 
                 foreach (int ordreType in unikeIDList)
@@ -228,7 +227,7 @@ namespace Fennotor.Sync.Tidsbanken
                                     Kommentarer_len = tempKommentarer.Length;
                                 }
 
-                                tempKommentarer = tempKommentarer.ToString().Substring(0, Kommentarer_len);
+                                tempKommentarer = tempKommentarer.Substring(0, Kommentarer_len);
 
                                 int Fritekst_len = 536870910;
                                 if (tempFritekst.Length < Fritekst_len)
@@ -236,15 +235,15 @@ namespace Fennotor.Sync.Tidsbanken
                                     Fritekst_len = tempFritekst.Length;
                                 }
 
-                                tempFritekst = tempFritekst.ToString().Substring(0, Fritekst_len);
+                                tempFritekst = tempFritekst.Substring(0, Fritekst_len);
 
 
-                                dynamic jsonBody = new Newtonsoft.Json.Linq.JObject(new object[] { new Newtonsoft.Json.Linq.JProperty("OppgaveNr" , item["Dim1"].ToString().Trim()),
+                                dynamic jsonBody = new Newtonsoft.Json.Linq.JObject(new Newtonsoft.Json.Linq.JProperty("OppgaveNr" , item["Dim1"].ToString().Trim()),
                                     new Newtonsoft.Json.Linq.JProperty("AvsnittsNr",           item["Ordrenr"].ToString().Trim()),
                                     new Newtonsoft.Json.Linq.JProperty("AvsnittNavn",          tempKommentarer),
                                     new Newtonsoft.Json.Linq.JProperty("AvsnittNotat",         tempFritekst),
-                                    new Newtonsoft.Json.Linq.JProperty("Avsluttet",            avsluttet_orederid),
-                                });
+                                    new Newtonsoft.Json.Linq.JProperty("Avsluttet",            avsluttet_orederid)
+                                );
 
                                 string UpdateDate = "";
                                 string tempLastEdit = item["LastEditString"].ToString();
@@ -337,7 +336,7 @@ namespace Fennotor.Sync.Tidsbanken
 
         private bool String2Bool(string inStr)
         {
-            if (inStr.ToString().Trim().ToLower() == "true")
+            if (inStr.Trim().ToLower() == "true")
                 return true;
             else
                 return false;

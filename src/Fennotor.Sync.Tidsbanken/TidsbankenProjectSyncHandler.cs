@@ -148,8 +148,7 @@ namespace Fennotor.Sync.Tidsbanken
                 int TotalCount = unikeIDList.Count;
 
                 int updateLastChanged = 0;
-                DateTime lastChangeDatetemp = new DateTime();
-                lastChangeDatetemp = lastChangeDate;
+                DateTime lastChangeDatetemp = lastChangeDate;
 
                 if (TotalCount > 0)
                 {
@@ -233,7 +232,7 @@ namespace Fennotor.Sync.Tidsbanken
                             Name_len = tempName.Length;
                         }
 
-                        tempName = tempName.ToString().Substring(0, Name_len);
+                        tempName = tempName.Substring(0, Name_len);
 
                         int Description_len = 536870910;
                         if (tempDescription.Length < Description_len)
@@ -241,14 +240,14 @@ namespace Fennotor.Sync.Tidsbanken
                             Description_len = tempDescription.Length;
                         }
 
-                        tempDescription = tempDescription.ToString().Substring(0, Description_len);
+                        tempDescription = tempDescription.Substring(0, Description_len);
 
 
-                        dynamic jsonBody = new Newtonsoft.Json.Linq.JObject(new object[] { new Newtonsoft.Json.Linq.JProperty("OppgaveNr",     item["ID"].ToString().Trim()),
+                        dynamic jsonBody = new Newtonsoft.Json.Linq.JObject(new Newtonsoft.Json.Linq.JProperty("OppgaveNr",     item["ID"].ToString().Trim()),
                                 new Newtonsoft.Json.Linq.JProperty("Oppgavenavn",       tempName),
                                 new Newtonsoft.Json.Linq.JProperty("OppgaveNotat",      tempDescription),
-                                new Newtonsoft.Json.Linq.JProperty("Utfort",            avsluttet_orederid),
-                            });
+                                new Newtonsoft.Json.Linq.JProperty("Utfort",            avsluttet_orederid)
+                            );
 
 
 
@@ -329,7 +328,7 @@ namespace Fennotor.Sync.Tidsbanken
         }
         private bool String2Bool(string inStr)
         {
-            if (inStr.ToString().Trim().ToLower() == "true")
+            if (inStr.Trim().ToLower() == "true")
                 return true;
             else
                 return false;

@@ -45,7 +45,7 @@ namespace Fennotor.TidsbankenOrderTab.Data.Main
                 // On failure the caller gets null rather than an empty table and should check
                 // ErrorMessage.
                 dataTable = null;
-                ErrorMessage = ex.Message.ToString();
+                ErrorMessage = ex.Message;
             }
             return dataTable;
         }

@@ -212,7 +212,7 @@ namespace Fennotor.TidsbankenOrderTab.UI.Main {
             foreach (DataRow objRow in objTable.Rows)
             {
               // SyncActive must be an int column; another type makes this cast throw.
-              chSyncOrder.IsChecked = ((int)objRow["SyncActive"] == 1 ? true : false);
+              chSyncOrder.IsChecked = (int)objRow["SyncActive"] == 1;
               lbStatus.Content = (objRow["SyncStatus"].ToString() == "" ? "..." : objRow["SyncStatus"].ToString());
               lbLastSyncDate.Content = (objRow["SyncDate"].ToString() == "" ? "..." : objRow["SyncDate"].ToString());
               // Only the first row is used.
