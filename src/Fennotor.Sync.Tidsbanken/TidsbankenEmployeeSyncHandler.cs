@@ -157,8 +157,8 @@ namespace Fennotor.Sync.Tidsbanken
                     if (sm.SyncConnectionInfo.ActiveEmployeeOnTidsbankenList  != null && sm.SyncConnectionInfo.ActiveEmployeeOnTidsbankenList.Count > 0)
                     {
                         cmdText += "  LEFT join (select EmployeeNumber,1 as Active from c..tl_employee where employeenumber in (0 ";
-                        foreach (Int32 esk2 in sm.SyncConnectionInfo.ActiveEmployeeOnTidsbankenList)
-                            cmdText2 = cmdText2 + "," + esk2.ToString();
+                        foreach (Int32 aktivAnsattnr in sm.SyncConnectionInfo.ActiveEmployeeOnTidsbankenList)
+                            cmdText2 = cmdText2 + "," + aktivAnsattnr.ToString();
 
                         cmdText = cmdText + cmdText2 + "))";
                     }
@@ -171,7 +171,7 @@ namespace Fennotor.Sync.Tidsbanken
 
                     IDictionary<string, object> rd = sm.Connection.GetDict(cmdText, i);
 
-                    int esk = HelpFunctions.ConvertStringToInt(rd["AvdelingID"].ToString().Trim());
+                    int avdelingID = HelpFunctions.ConvertStringToInt(rd["AvdelingID"].ToString().Trim());
                     String telefon = rd["EmployeePhone"].ToString().Trim();
                     String mobil = rd["EmployeeMobile"].ToString().Trim();
                     String epost = rd["EmployeeEmail"].ToString().Trim();
@@ -247,34 +247,34 @@ namespace Fennotor.Sync.Tidsbanken
 
                     //===========================================================
 
-                    JObject o2 = new JObject(
+                    JObject jsonBody = new JObject(
                             new JProperty("Ansattnummer", int.Parse(rd["EmployeeNumber"].ToString().Trim())),
                             new JProperty("Fornavn", Fornavn),
                             new JProperty("Etternavn", Etternavn)
                                 );
 
-                    o2.Add(new JProperty("TlfPrivat", telefon));
-                    o2.Add(new JProperty("MobilTlf", mobil));
-                    o2.Add(new JProperty("EpostAdresse", epost));
-                    o2.Add(new JProperty("Adresse", adresse));
-                    o2.Add(new JProperty("Postnummer", postnr));
-                    o2.Add(new JProperty("Poststed", poststed));
+                    jsonBody.Add(new JProperty("TlfPrivat", telefon));
+                    jsonBody.Add(new JProperty("MobilTlf", mobil));
+                    jsonBody.Add(new JProperty("EpostAdresse", epost));
+                    jsonBody.Add(new JProperty("Adresse", adresse));
+                    jsonBody.Add(new JProperty("Postnummer", postnr));
+                    jsonBody.Add(new JProperty("Poststed", poststed));
 
-                    o2.Add(new JProperty("Fodt", fodt2));
+                    jsonBody.Add(new JProperty("Fodt", fodt2));
 
 
                     // Department 0 or an unparsable one is sent as department 1.
-                    esk = (esk == 0 ? 1 : esk);
+                    avdelingID = (avdelingID == 0 ? 1 : avdelingID);
                     // Department, status and Mal are always sent on create; on update only when
                     // the settings allow.
                     if (sm.SyncConnectionInfo.UploadEmployeeDepartment || !employeExistInTidsbanken)
-                        o2.Add(new JProperty("AvdelingID", esk.ToString()) ) ;
+                        jsonBody.Add(new JProperty("AvdelingID", avdelingID.ToString()) ) ;
                     if (sm.SyncConnectionInfo.ExportEmployeeStatus || !employeExistInTidsbanken)
-                        o2.Add(new JProperty("Aktiv", 
+                        jsonBody.Add(new JProperty("Aktiv", 
                             this.String2Bool(rd["Closed"].ToString().Trim())
                             )); 
                     if (!employeExistInTidsbanken)
-                        o2.Add(new JProperty("Mal", 2147400000));
+                        jsonBody.Add(new JProperty("Mal", 2147400000));
 
 
                     record.PK = i;
@@ -285,7 +285,7 @@ namespace Fennotor.Sync.Tidsbanken
                         rc.URI = sm.SyncConnectionInfo.ApiURL + "/Ansatte/Lagre";
 
                     // cmdData holds only "key=..."; POST3 prepends the "?".
-                    if (rc.POST3("application/json", o2.ToString(), cmdData))
+                    if (rc.POST3("application/json", jsonBody.ToString(), cmdData))
                     {
                         record.Status = SyncHandlerStatus.Ok;
                         record.StatusDescription = "";

@@ -30,7 +30,7 @@ namespace Fennotor.Sync.Tidsbanken
             string additionalSQLparams = "";
             bool registerSyncModeAll = true;
             string URL3;
-            string EncodedKey;
+            string APIKey;
             string Key;
             string errorMessage = "";
             DateTime DefaultLastChangeDate = new DateTime(1999, 1, 1, 0, 0, 0, 0);
@@ -58,8 +58,8 @@ namespace Fennotor.Sync.Tidsbanken
             RestServiceClient restClient = new RestServiceClient();
             
             URL3 = tidsbankenSyncManager.SyncConnectionInfo.ApiURL + "/Prosjektlinjer/LagreEllerOppdaterFennotor";
-            EncodedKey = tidsbankenSyncManager.SyncConnectionInfo.APIKey;
-            Key = "key=" + EncodedKey;
+            APIKey = tidsbankenSyncManager.SyncConnectionInfo.APIKey;
+            Key = "key=" + APIKey;
             restClient.URI = URL3;
 
             //Handle lastChangeDate...
@@ -135,12 +135,12 @@ namespace Fennotor.Sync.Tidsbanken
                 DateTime lastChangeDatetemp = lastChangeDate;
                 OnMessage("Ordreopplastning startet.");
 
-                foreach (int ordreType in unikeIDList)
+                foreach (int ordrenr in unikeIDList)
                 {
-                    OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, ++ProgressCount, TotalCount, ordreType.ToString())));
-                    OnMessage("Prosesserer ordre " + ordreType.ToString() + "...");
+                    OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, ++ProgressCount, TotalCount, ordrenr.ToString())));
+                    OnMessage("Prosesserer ordre " + ordrenr.ToString() + "...");
                     SyncRecordResult record = new SyncRecordResult();
-                    record.PK = ordreType;
+                    record.PK = ordrenr;
                     bool success = true;
                     string MSG = "";
 
@@ -159,7 +159,7 @@ namespace Fennotor.Sync.Tidsbanken
                         strSQL += " FROM c..ORDRE WHERE Ordrenr = @1 ";
 
                         //Specific data for this case...
-                        var item = tidsbankenSyncManager.Connection.GetDict(strSQL, ordreType);
+                        var item = tidsbankenSyncManager.Connection.GetDict(strSQL, ordrenr);
                         if (item != null)
                         {
 
@@ -183,35 +183,35 @@ namespace Fennotor.Sync.Tidsbanken
                                 string tempFritekst = item["Fritekst"].ToString().Trim();
 
                                 //Special customer
-                                bool avsluttet_orederid = false;
+                                bool avsluttet = false;
                                 if (tidsbankenSyncManager.SyncConnectionInfo.ActivateOrderPublishing)
                                 {
                                     if (String2Bool(item["ms_avsluttet"].ToString().Trim()) == false)
                                     {
                                         if (item["ActiveSync"].ToString().Trim() == "0")
                                         {
-                                            avsluttet_orederid = true;
+                                            avsluttet = true;
                                         }
                                         else
                                         {
-                                            avsluttet_orederid = false;
+                                            avsluttet = false;
                                         }
 
                                         string strSQL_tids = "SELECT ISNULL(ActiveInTids,1) from t..Tidsbanken_Order WHERE OrderRef=@1";
-                                        if (tidsbankenSyncManager.Connection.GetSQLDefault<short>(strSQL_tids, 1, ordreType) == 0)
+                                        if (tidsbankenSyncManager.Connection.GetSQLDefault<short>(strSQL_tids, 1, ordrenr) == 0)
                                         {
-                                            avsluttet_orederid = true;
+                                            avsluttet = true;
                                         }
                                     }
                                     else
                                     {
-                                        avsluttet_orederid = true;
+                                        avsluttet = true;
                                     }
 
                                 }
                                 else
                                 {
-                                    avsluttet_orederid = String2Bool(item["ms_avsluttet"].ToString().Trim());
+                                    avsluttet = String2Bool(item["ms_avsluttet"].ToString().Trim());
                                 }
 
                                 if (tempKommentarer == "")
@@ -242,7 +242,7 @@ namespace Fennotor.Sync.Tidsbanken
                                     new Newtonsoft.Json.Linq.JProperty("AvsnittsNr",           item["Ordrenr"].ToString().Trim()),
                                     new Newtonsoft.Json.Linq.JProperty("AvsnittNavn",          tempKommentarer),
                                     new Newtonsoft.Json.Linq.JProperty("AvsnittNotat",         tempFritekst),
-                                    new Newtonsoft.Json.Linq.JProperty("Avsluttet",            avsluttet_orederid)
+                                    new Newtonsoft.Json.Linq.JProperty("Avsluttet",            avsluttet)
                                 );
 
                                 string UpdateDate = "";
@@ -259,9 +259,9 @@ namespace Fennotor.Sync.Tidsbanken
                                 }
                                 jsonBody.Add(new Newtonsoft.Json.Linq.JProperty("SistEndretDato", UpdateDate));
 
-                                bool Json = restClient.POST3("application/json", jsonBody.ToString(), Key);
+                                bool posted = restClient.POST3("application/json", jsonBody.ToString(), Key);
 
-                                if (!Json)
+                                if (!posted)
                                 {
 
                                     MSG = MSG + restClient.ERROR;
@@ -298,7 +298,7 @@ namespace Fennotor.Sync.Tidsbanken
                                 { "SyncDate", DateTime.Now }
                             };
 
-                            tidsbankenSyncManager.Connection.UpdateOrInsert("t..Tidsbanken_Order", "OrderRef", ordreType, cols);
+                            tidsbankenSyncManager.Connection.UpdateOrInsert("t..Tidsbanken_Order", "OrderRef", ordrenr, cols);
                         }
                     }
 

@@ -33,7 +33,7 @@ namespace Fennotor.Sync.Tidsbanken
                 string additionalSQLparams = "";
                 bool registerSyncModeAll = true;
                 string URL3;
-                string EncodedKey;
+                string APIKey;
                 string Key;
                 string errorMessage = "";
                 DateTime DefaultLastChangeDate = new DateTime(1999, 1, 1, 0, 0, 0, 0);
@@ -49,8 +49,8 @@ namespace Fennotor.Sync.Tidsbanken
                 RestServiceClient restClient = new RestServiceClient();
 
                 URL3 = tidsbankenSyncManager.SyncConnectionInfo.ApiURL + "/Prosjekter/LagreEllerOppdater";
-                EncodedKey = tidsbankenSyncManager.SyncConnectionInfo.APIKey;
-                Key = "key=" + EncodedKey;
+                APIKey = tidsbankenSyncManager.SyncConnectionInfo.APIKey;
+                Key = "key=" + APIKey;
                 restClient.URI = URL3;
 
                 //Handle lastChangeDate...
@@ -154,10 +154,10 @@ namespace Fennotor.Sync.Tidsbanken
                 {
                     OnMessage("Synkronisering av prosjekt starter...");
                 }
-                foreach (int ordreType in unikeIDList)
+                foreach (int prosjektnr in unikeIDList)
                 {
-                    OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, ++ProgressCount, TotalCount, ordreType.ToString())));
-                    OnMessage("Prosesserer prosjekt " + ordreType.ToString() + "...");
+                    OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, ++ProgressCount, TotalCount, prosjektnr.ToString())));
+                    OnMessage("Prosesserer prosjekt " + prosjektnr.ToString() + "...");
                     SyncRecordResult record = new SyncRecordResult();
                     try
                     {
@@ -179,7 +179,7 @@ namespace Fennotor.Sync.Tidsbanken
                         }
                         strSQL += " FROM y..Dimensjon WHERE DimTall = @1 and DimType = 1 ";
 
-                        var item = tidsbankenSyncManager.Connection.GetDict(strSQL, ordreType);
+                        var item = tidsbankenSyncManager.Connection.GetDict(strSQL, prosjektnr);
 
 
                         /****** Handle correct lastChangeDate for next syncrun ******/
@@ -200,29 +200,29 @@ namespace Fennotor.Sync.Tidsbanken
                         string tempDescription = item["Description"].ToString().Trim();
 
                         //Special customer
-                        bool avsluttet_orederid = false;
+                        bool avsluttet = false;
                         if (tidsbankenSyncManager.SyncConnectionInfo.ActivateOrderPublishing)
                         {
                             if (String2Bool(item["SystemStatus"].ToString().Trim()) == false)
                             {
                                 if (item["ActiveSync"].ToString().Trim() == "0")
                                 {
-                                    avsluttet_orederid = true;
+                                    avsluttet = true;
                                 }
                                 else
                                 {
-                                    avsluttet_orederid = false;
+                                    avsluttet = false;
                                 }
                             }
                             else
                             {
-                                avsluttet_orederid = true;
+                                avsluttet = true;
                             }
 
                         }
                         else
                         {
-                            avsluttet_orederid = String2Bool(item["SystemStatus"].ToString().Trim());
+                            avsluttet = String2Bool(item["SystemStatus"].ToString().Trim());
                         }
 
                         //Cut message if too long - specific requirement for the WebService
@@ -246,7 +246,7 @@ namespace Fennotor.Sync.Tidsbanken
                         dynamic jsonBody = new Newtonsoft.Json.Linq.JObject(new Newtonsoft.Json.Linq.JProperty("OppgaveNr",     item["ID"].ToString().Trim()),
                                 new Newtonsoft.Json.Linq.JProperty("Oppgavenavn",       tempName),
                                 new Newtonsoft.Json.Linq.JProperty("OppgaveNotat",      tempDescription),
-                                new Newtonsoft.Json.Linq.JProperty("Utfort",            avsluttet_orederid)
+                                new Newtonsoft.Json.Linq.JProperty("Utfort",            avsluttet)
                             );
 
 
@@ -264,10 +264,10 @@ namespace Fennotor.Sync.Tidsbanken
 
 
 
-                        record.PK = ordreType;
+                        record.PK = prosjektnr;
 
-                        bool Json = restClient.POST3("application/json", jsonBody.ToString(), Key);
-                        if (!Json)
+                        bool posted = restClient.POST3("application/json", jsonBody.ToString(), Key);
+                        if (!posted)
                         {
                             OnMessage("Feil ved synkronisering av prosjekt");
                             syncHandlerStatus = SyncHandlerStatus.Failed;
