@@ -68,7 +68,7 @@ namespace Fennotor.Sync.Tidsbanken
 
         tmpSM.MSLog.Write(MSLogType.Detailed, 0, 3, @"Tidsbanken: Feil ved synkronisering av timer.", new MSLogEntry() { Description = objGetClient.ERROR }, false);
         OnMessage(@"Feil ved synkronisering av timer. " + objGetClient.ERROR);
-        syncStatus = SyncHandlerStatus.failed;
+        syncStatus = SyncHandlerStatus.Failed;
         exceptionText = objGetClient.ERROR;
       }
       else
@@ -252,7 +252,7 @@ namespace Fennotor.Sync.Tidsbanken
                 //Failed
                 OnMessage(@"Feil ved synkronisering av timer: " + error);
                 tmpSM.MSLog.Write(MSLogType.Detailed, 0, 3, @"Tidsbanken: Feil ved synkronisering av timer", new MSLogEntry() { Description = error }, false);
-                recResult.Status = SyncHandlerStatus.failed;
+                recResult.Status = SyncHandlerStatus.Failed;
                 recResult.StatusDescription = error;
                 if (lbImportSuccesfull)
                 {
@@ -269,7 +269,7 @@ namespace Fennotor.Sync.Tidsbanken
         {
           OnMessage(@"Feil ved synkronisering av timer. " + ex.ToString());
           tmpSM.MSLog.Write(MSLogType.Detailed, 0, 3, @"Tidsbanken: Feil ved synkronisering av timer", new MSLogEntry() { Description = ex.ToString() }, false);
-          syncStatus = SyncHandlerStatus.failed;
+          syncStatus = SyncHandlerStatus.Failed;
           exceptionText = ex.ToString();
           if (lbImportSuccesfull)
           {

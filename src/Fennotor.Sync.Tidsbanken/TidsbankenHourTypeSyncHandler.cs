@@ -27,7 +27,7 @@ namespace Fennotor.Sync.Tidsbanken
       List<SyncRecordResult> recResults = new List<SyncRecordResult>();
 
       // Sync is not supported - so disable synchronization...
-      return new SyncRegisterResult() { Status = SyncHandlerStatus.failed, StatusDescription = "Disabled", RecordResults = recResults, LastChange = DateTime.Now };
+      return new SyncRegisterResult() { Status = SyncHandlerStatus.Failed, StatusDescription = "Disabled", RecordResults = recResults, LastChange = DateTime.Now };
     }
   }
 }

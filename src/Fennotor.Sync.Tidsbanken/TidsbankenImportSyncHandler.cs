@@ -83,7 +83,7 @@ namespace Fennotor.Sync.Tidsbanken
             
             // The status changes only in the outer catch. Import failures and recalculation
             // failures are logged but leave the status OK.
-            var status = SyncHandlerStatus.OK;       // Assume success
+            var status = SyncHandlerStatus.Ok;       // Assume success
             var statusDescription = "Status description";
             var results = new List<SyncRecordResult>();
 

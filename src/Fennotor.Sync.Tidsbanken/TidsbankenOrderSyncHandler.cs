@@ -35,7 +35,7 @@ namespace Fennotor.Sync.Tidsbanken
             string errorMessage = "";
             DateTime DefaultLastChangeDate = new DateTime(1999, 1, 1, 0, 0, 0, 0);
             List<SyncRecordResult> resultList = new List<SyncRecordResult>();
-            SyncHandlerStatus syncHandlerStatus = SyncHandlerStatus.OK;
+            SyncHandlerStatus syncHandlerStatus = SyncHandlerStatus.Ok;
             IList<int> unikeIDList = null;
             DateTime lastChangeDate;
 
@@ -276,7 +276,7 @@ namespace Fennotor.Sync.Tidsbanken
                             if (success)
                             {
                                 OnMessage("Synkronisering av ordre fullført.");
-                                record.Status = SyncHandlerStatus.OK;
+                                record.Status = SyncHandlerStatus.Ok;
                                 record.StatusDescription = "";
                             }
                             else
@@ -293,7 +293,7 @@ namespace Fennotor.Sync.Tidsbanken
 
                             Dictionary<string, object> cols = new Dictionary<string, object>
                             {
-                                { "SyncStatus", (record.Status == SyncHandlerStatus.OK ? "OK" : "Failed")},
+                                { "SyncStatus", (record.Status == SyncHandlerStatus.Ok ? "OK" : "Failed")},
                                 { "SyncActive", item["ActiveSync"].ToString().Trim()},
                                 { "SyncDate", DateTime.Now }
                             };
@@ -320,7 +320,7 @@ namespace Fennotor.Sync.Tidsbanken
                 }
 
                 OnMessage("Ordreopplastning ferdig.");
-                if (syncHandlerStatus == SyncHandlerStatus.OK)
+                if (syncHandlerStatus == SyncHandlerStatus.Ok)
                     lastChangeDate = lastChangeDatetemp;
 
             }

@@ -38,7 +38,7 @@ namespace Fennotor.Sync.Tidsbanken
                 string errorMessage = "";
                 DateTime DefaultLastChangeDate = new DateTime(1999, 1, 1, 0, 0, 0, 0);
                 List<SyncRecordResult> resultList = new List<SyncRecordResult>();
-                SyncHandlerStatus syncHandlerStatus = SyncHandlerStatus.OK;
+                SyncHandlerStatus syncHandlerStatus = SyncHandlerStatus.Ok;
                 IList<int> unikeIDList = null;
                 DateTime lastChangeDate;
 
@@ -280,7 +280,7 @@ namespace Fennotor.Sync.Tidsbanken
                         }
                         else
                         {
-                            record.Status = SyncHandlerStatus.OK;
+                            record.Status = SyncHandlerStatus.Ok;
                             record.StatusDescription = "";
                         }
 
@@ -304,7 +304,7 @@ namespace Fennotor.Sync.Tidsbanken
                 }
 
                 if (TotalCount > 0) { OnMessage("Synkronisering av prosjekt er fullført."); }
-                if (syncHandlerStatus == SyncHandlerStatus.OK)
+                if (syncHandlerStatus == SyncHandlerStatus.Ok)
                     lastChangeDate = lastChangeDatetemp;
 
                 return new SyncRegisterResult()

@@ -7,7 +7,7 @@ using Fennotor.Interop.UniV3.UserConnections;
 
 namespace Fennotor.Sync
 {
-    public enum SyncHandlerStatus { none, Ok, OK = Ok, Failed, failed = Failed, Error }
+    public enum SyncHandlerStatus { none, Ok, Failed, Error }
 
     public interface ISyncSettingProvider
     {

@@ -250,7 +250,7 @@ namespace Tidsbanken.Tests
 
             SyncRegisterResult result = site.Sync(7, 4, 6);
 
-            Assert.Equal(SyncHandlerStatus.OK, result.Status);
+            Assert.Equal(SyncHandlerStatus.Ok, result.Status);
             Assert.Equal(new object[] { 1, 1, -1 }, site.Query("SELECT Status FROM t..Import_TransMain ORDER BY ImportExternalID").Rows.Cast<DataRow>().Select(r => r[0]));
             Assert.Equal(2, site.Connection.GetSQL<int>("SELECT COUNT(*) FROM t..TransMain t JOIN t..Import_TransMain i ON i.TransMainRef = t.ID WHERE i.Status = 1"));
             Assert.Contains("Antall importerte timer: 2", site.Messages);
