@@ -27,7 +27,7 @@ namespace Fennotor.Sync.Tidsbanken
 
             string cmdText = " SELECT em.EmployeeNumber FROM c..tl_employee em ";
             string cmdText2 = "";
-            bool firstSync = true;
+            bool onlyChanged = true;
             string cmdData;
             string APIKey;
             string cmdDataJson;
@@ -53,11 +53,11 @@ namespace Fennotor.Sync.Tidsbanken
 
             // Set LastSync to Latest valid date 
             DateTime syncDT = (args.LastChange.HasValue ? args.LastChange.Value : DateTime.MinValue);
-            // Despite its name, firstSync is cleared when no usable LastChange exists; then no
-            // WHERE filter is added and every employee is selected.
+            // onlyChanged is cleared when no usable LastChange exists; then no WHERE filter is
+            // added and every employee is selected.
             if (syncDT < firstSyncDate)
             {
-                firstSync = false;
+                onlyChanged = false;
                 syncDT = firstSyncDate;
             }
             lastKnowExportDT = syncDT;
@@ -65,7 +65,7 @@ namespace Fennotor.Sync.Tidsbanken
             // SQL query employee entries since last export.
 
 
-            if (firstSync)
+            if (onlyChanged)
             {
                 if (cmdText2 != "") { cmdText2 = cmdText2 + " OR "; }
                 // The date is formatted in SQL style 121 and compared with convert(...,121) on the
@@ -99,7 +99,7 @@ namespace Fennotor.Sync.Tidsbanken
             int proc = 0;                    
             int TotalCount = EmployeeList.Count;           
 
-            int readAgentLog = 0;
+            int updateLastChanged = 0;
             DateTime lastReadDT = lastKnowExportDT;
             if (TotalCount > 0)
             {
@@ -193,10 +193,10 @@ namespace Fennotor.Sync.Tidsbanken
                     // than the first value.
                     DateTime dtLastEdit = h.DTString2DateTime2(rd["LastEditString"].ToString());
 
-                    if (readAgentLog == 0)
+                    if (updateLastChanged == 0)
                     {
                         lastReadDT = dtLastEdit;
-                        readAgentLog = 1;
+                        updateLastChanged = 1;
                     }
                     // lastReadDT ends as the newest LastEdit of processed records and becomes the
                     // next run's LastChange when every record went through.

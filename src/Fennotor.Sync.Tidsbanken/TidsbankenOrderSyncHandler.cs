@@ -28,8 +28,8 @@ namespace Fennotor.Sync.Tidsbanken
             //initialize local variables
             string strSQL;
             string additionalSQLparams = "";
-            bool registerSyncModeAll = true;
-            string URL3;
+            bool onlyChanged = true;
+            string URL;
             string APIKey;
             string Key;
             string errorMessage = "";
@@ -57,10 +57,10 @@ namespace Fennotor.Sync.Tidsbanken
             HelpFunctions hlpFcn = new HelpFunctions();
             RestServiceClient restClient = new RestServiceClient();
             
-            URL3 = tidsbankenSyncManager.SyncConnectionInfo.ApiURL + "/Prosjektlinjer/LagreEllerOppdaterFennotor";
+            URL = tidsbankenSyncManager.SyncConnectionInfo.ApiURL + "/Prosjektlinjer/LagreEllerOppdaterFennotor";
             APIKey = tidsbankenSyncManager.SyncConnectionInfo.APIKey;
             Key = "key=" + APIKey;
-            restClient.URI = URL3;
+            restClient.URI = URL;
 
             //Handle lastChangeDate...
             /******************************************************************/
@@ -68,7 +68,7 @@ namespace Fennotor.Sync.Tidsbanken
 
             if (lastChangeDate < DefaultLastChangeDate)
             {
-                registerSyncModeAll = false;
+                onlyChanged = false;
                 lastChangeDate = DefaultLastChangeDate;
             }
             /*******************************************************************/
@@ -76,7 +76,7 @@ namespace Fennotor.Sync.Tidsbanken
             //Main script
             strSQL = " SELECT o.Ordrenr FROM c..ORDRE o ";  // Order we want Project data for
 
-            if (registerSyncModeAll)
+            if (onlyChanged)
             {
                 if (additionalSQLparams != "")
                 {

@@ -31,8 +31,8 @@ namespace Fennotor.Sync.Tidsbanken
                 //initialize local variables
                 string strSQL;
                 string additionalSQLparams = "";
-                bool registerSyncModeAll = true;
-                string URL3;
+                bool onlyChanged = true;
+                string URL;
                 string APIKey;
                 string Key;
                 string errorMessage = "";
@@ -48,10 +48,10 @@ namespace Fennotor.Sync.Tidsbanken
                 HelpFunctions hlpFcn = new HelpFunctions();
                 RestServiceClient restClient = new RestServiceClient();
 
-                URL3 = tidsbankenSyncManager.SyncConnectionInfo.ApiURL + "/Prosjekter/LagreEllerOppdater";
+                URL = tidsbankenSyncManager.SyncConnectionInfo.ApiURL + "/Prosjekter/LagreEllerOppdater";
                 APIKey = tidsbankenSyncManager.SyncConnectionInfo.APIKey;
                 Key = "key=" + APIKey;
-                restClient.URI = URL3;
+                restClient.URI = URL;
 
                 //Handle lastChangeDate...
                 /******************************************************************/
@@ -59,12 +59,12 @@ namespace Fennotor.Sync.Tidsbanken
 
                 if (lastChangeDate < DefaultLastChangeDate)
                 {
-                    registerSyncModeAll = false;
+                    onlyChanged = false;
                     lastChangeDate = DefaultLastChangeDate;
                 }
                 /*******************************************************************/
 
-                if ((tidsbankenSyncManager.SyncConnectionInfo.UploadProjectResponsable || tidsbankenSyncManager.SyncConnectionInfo.UploadProjectDepartment) && registerSyncModeAll)
+                if ((tidsbankenSyncManager.SyncConnectionInfo.UploadProjectResponsable || tidsbankenSyncManager.SyncConnectionInfo.UploadProjectDepartment) && onlyChanged)
                 {
                     string sqlupdate = " UPDATE y..Dimensjon SET  Dimensjon.LastEdit = OrderContract.LastEdit " +
                         " FROM  y..Dimensjon " +
@@ -90,7 +90,7 @@ namespace Fennotor.Sync.Tidsbanken
                 //Main script
                 strSQL = " SELECT p.DimTall FROM y..Dimensjon p ";  // Order we want Project data for
 
-                if (registerSyncModeAll)
+                if (onlyChanged)
                 {
                     if (additionalSQLparams != "")
                     {
